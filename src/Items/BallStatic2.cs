@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Water.Items
+{
+    /// <summary>
+    /// Static ball with no extra serialized data.
+    /// </summary>
+    public class BallStatic2 : Item { }
+}
