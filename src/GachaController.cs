@@ -278,6 +278,12 @@ namespace Water
             }
         }
 
+        public void SpinAgain()
+        {
+            SecurePrefs.AddLong("tracker_spinwheel_again_push", 1);
+            AppController.Instance.ShowRewardedAd(RewardSpinWheelAgain, "spin_again");
+        }
+
         /// <summary>
         /// Called after a rewarded action: without double up it starts a new spin; with double up
         /// it pays the last prize once more and then offers spin again.

@@ -162,6 +162,12 @@ namespace Water
             }
         }
 
+        public void WatchVideo()
+        {
+            Five.SecurePrefs.AddLong("tracker_store_video_push", 1);
+            Five.Singleton<AppController>.Instance.ShowRewardedAd(ShowRewardCoinsPopup, "store");
+        }
+
         static void ShowRewardCoinsPopup()
         {
             // The granted reward includes CoinMultiplier, e.g. 50 coins at 1.2 rounds to 60.

@@ -318,7 +318,7 @@ namespace Water.Flows.Views {
 			RectTransform buttonFreePrize = buttonGacha;
 			if (freePrize && !isTutorialGacha) {
 				AppController.FreePrizeType type = Singleton<AppController>.Instance.GetCurrentFreePrizeType();
-				if (type == AppController.FreePrizeType.FreeSpins) {
+				if (type == AppController.FreePrizeType.Gacha) {
 					buttonFreePrize = buttonGacha;
 					SecurePrefs.AddLong("tracker_spinwheel_icon", 1);
 				} else if (type == AppController.FreePrizeType.GachaBall) {
@@ -629,6 +629,27 @@ namespace Water.Flows.Views {
 			});
 		}
 
+		public void NextLevel() {
+			long level = Singleton<AppController>.Instance.CurrentLevel;
+			if (!hasShownTutorialChallenges && Singleton<AppController>.Instance.IsChallengeEnabled && level >= RemoteVars.Get<int>("ui", "challenge_min_level")) {
+				hasShownTutorialChallenges = true;
+				SecurePrefs.SetBool("tutorial_challenges", true);
+				StartCoroutine(ShowTutorialChallenges());
+				return;
+			}
+			if (level >= RemoteVars.Get<int>("interstitial", "min_level")) {
+				Singleton<AppController>.Instance.ShowInterstitialAd();
+			}
+			Singleton<AlbezaController>.Instance.DisableInput();
+			PanelFade.Show(() => {
+				Singleton<AlbezaController>.Instance.EnableInput();
+				Singleton<AppController>.Instance.ClearSpawnedObjects();
+				GameController.SetGameInfo("main", level);
+				SceneManager.UnloadSceneAsync("Game");
+				SceneManager.LoadScene("Game", LoadSceneMode.Additive);
+			});
+		}
+
 		public void ChooseLevels() {
 			if (showRateUs) {
 				ShowRateUs();
@@ -697,6 +718,27 @@ namespace Water.Flows.Views {
 			Singleton<AppController>.Instance.NewGacha();
 			tutorialGacha.gameObject.SetActive(false);
 			Singleton<Tracker>.Instance.Log("player.tutorial.freePrize", Tracker.PayloadBasic());
+		}
+
+		public void FreeGacha() {
+			SecurePrefs.AddLong("tracker_spinwheel_push", 1);
+			Singleton<AppController>.Instance.ShowRewardedAd(() => {
+				SecurePrefs.AddLong("tracker_spinwheel_watch", 1);
+				Singleton<AppController>.Instance.NewGacha();
+			}, "free_prize");
+		}
+
+		public void FreeGachaBall() {
+			SecurePrefs.AddLong("tracker_gacha_push", 1);
+			Singleton<AppController>.Instance.ShowRewardedAd(() => {
+				SecurePrefs.AddLong("tracker_gacha_watch", 1);
+				Singleton<AppController>.Instance.NewGachaBall();
+			}, "free_prize");
+		}
+
+		public void FreeCosmetic() {
+			SecurePrefs.AddLong("tracker_" + Cosmetics.TypeToString(freePrizeType) + "_prize_push", 1);
+			Singleton<AppController>.Instance.ShowRewardedAd(adsuccess9, "free_prize");
 		}
 
 		public void adsuccess9() {

@@ -1,0 +1,190 @@
+// The start: plays the Unity player's part. It loads the Main scene, runs frames, then reads a user's actions from
+// standard input, one a line, and prints what the game logs.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using Water;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        if (args.Length > 0 && args[0] == "subscription-server")
+        {
+            return Serve();
+        }
+
+        Scenes.Register();
+        SceneManager.LoadScene("Main");
+        PlayerLoop.Run(1f);
+
+        string line;
+        while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            try
+            {
+                Execute(line);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException)
+            {
+                Console.WriteLine("?? " + e.Message);
+            }
+        }
+        return 0;
+    }
+
+    static int Serve()
+    {
+        string setting = Environment.GetEnvironmentVariable("WATER_SUBSCRIPTION_PORT");
+        int port = string.IsNullOrEmpty(setting) ? 8787 : int.Parse(setting);
+        using var server = new SubscriptionServer(port);
+        server.Start();
+        Console.WriteLine("subscription server stand-in on http://127.0.0.1:" + port + "/");
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+
+    public static void Execute(string line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string rest = line.Substring(words[0].Length).Trim();
+        switch (words[0])
+        {
+            case "wait":
+                PlayerLoop.Run(float.Parse(rest, CultureInfo.InvariantCulture));
+                break;
+            case "tap":
+                Tap(words[1], words.Length > 2 ? words[2] : null);
+                PlayerLoop.Frame();
+                break;
+            case "key":
+                Input.ReleaseKey((KeyCode)Enum.Parse(typeof(KeyCode), rest));
+                PlayerLoop.Frame();
+                break;
+            case "draw":
+                Draw(words.Skip(1).Select(Point).ToArray());
+                break;
+            case "popup":
+                if (!MNPopup.Press(rest)) Console.WriteLine("?? no open popup has a button " + rest);
+                PlayerLoop.Frame();
+                break;
+            case "pause":
+            case "resume":
+                PlayerLoop.SendToAll("OnApplicationPause", words[0] == "pause");
+                PlayerLoop.Frame();
+                break;
+            case "show":
+                Show();
+                break;
+            case "quit":
+                Application.Quit();
+                break;
+            default:
+                throw new FormatException("unknown action: " + words[0]);
+        }
+    }
+
+    /// <summary>What a button does: a public method of the component on an active object, or of the one so named.</summary>
+    static void Tap(string target, string argument)
+    {
+        int dot = target.LastIndexOf('.');
+        string typeName = target.Substring(0, dot);
+        string methodName = target.Substring(dot + 1);
+        string objectName = null;
+        int bracket = typeName.IndexOf('[');
+        if (bracket > 0)
+        {
+            objectName = typeName.Substring(bracket + 1).TrimEnd(']');
+            typeName = typeName.Substring(0, bracket);
+        }
+
+        var component = PlayerLoop.All<Component>().FirstOrDefault(c => c.gameObject.activeInHierarchy && Named(c.GetType(), typeName) &&
+            (objectName == null || c.gameObject.name == objectName));
+        if (component == null) throw new InvalidOperationException("no active " + target.Substring(0, dot) + " to tap");
+        if (!Hcg.HcgController.Instance.IsInputEnabled)
+        {
+            Console.WriteLine("?? input is disabled: the tap does nothing");
+            return;
+        }
+
+        var method = component.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+            .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == (argument == null ? 0 : 1))
+            ?? component.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+            .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(PointerEventData));
+        if (method == null) throw new InvalidOperationException(component.GetType().Name + " has no button method " + methodName);
+
+        object[] values = null;
+        if (method.GetParameters().Length == 1)
+        {
+            var type = method.GetParameters()[0].ParameterType;
+            if (type == typeof(PointerEventData))
+            {
+                var position = argument == null ? component.transform.position : (Vector3)Point(argument);
+                Input.SetMouse(position, false);
+                values = new object[] { new PointerEventData { position = position } };
+            }
+            else
+            {
+                values = new[] { Convert.ChangeType(argument, type, CultureInfo.InvariantCulture) };
+            }
+        }
+        try
+        {
+            method.Invoke(component, values);
+        }
+        catch (TargetInvocationException e)
+        {
+            PlayerLoop.LogException(e.InnerException ?? e);
+        }
+    }
+
+    static bool Named(Type type, string name)
+    {
+        for (; type != null; type = type.BaseType)
+            if (type.Name == name) return true;
+        return false;
+    }
+
+    static Vector2 Point(string text)
+    {
+        string[] parts = text.Split(',');
+        return new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>The mouse is held along the screen points, a frame each, then released.</summary>
+    public static void Draw(Vector2[] points)
+    {
+        foreach (var point in points)
+        {
+            Input.SetMouse(point, true);
+            PlayerLoop.Frame();
+        }
+        Input.SetMouse(points[points.Length - 1], false);
+        PlayerLoop.Frame();
+    }
+
+    static void Show()
+    {
+        var app = AppController.Instance;
+        Console.WriteLine("scenes: " + string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name)));
+        Console.WriteLine("level " + app.CurrentLevel + " | coins " + app.Coins + " | hints " + app.Hints + " | stars " + app.CurrentStars);
+        foreach (var text in PlayerLoop.All<TextMeshProUGUI>())
+        {
+            if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text))
+                Console.WriteLine("  " + text.gameObject.scene.name + " " + text.name + ": " + text.text);
+        }
+        foreach (var popup in MNPopup.open)
+            Console.WriteLine("  popup " + popup.title + ": " + popup.message + " " + string.Join(" ", popup.labels.Select(l => "[" + l + "]")));
+    }
+}
