@@ -184,6 +184,12 @@ public static class Program
             if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text))
                 Console.WriteLine("  " + text.gameObject.scene.name + " " + text.name + ": " + text.text);
         }
+        var view = PlayerLoop.All<Water.Flows.Views.MainFlowView>().FirstOrDefault();
+        if (view != null && view.panelResult.gameObject.activeSelf)
+            Console.WriteLine("  result: " + view.stars.Count(s => s.alpha > 0.5f) + " stars");
+        var buttons = PlayerLoop.All<Transform>().Where(t => t.gameObject.activeInHierarchy && t.name.StartsWith("button") && t.localScale.x > 0.5f &&
+            (t.parent == null || !t.parent.name.StartsWith("button")));
+        Console.WriteLine("  buttons: " + string.Join(", ", buttons.Select(t => t.name)));
         foreach (var popup in MNPopup.open)
             Console.WriteLine("  popup " + popup.title + ": " + popup.message + " " + string.Join(" ", popup.labels.Select(l => "[" + l + "]")));
     }

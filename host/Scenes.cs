@@ -115,6 +115,8 @@ public static class Scenes
         Nest(view.buttonFreeGlass, view.buttonFreeGlassImage, view.buttonFreeGlassFace, view.buttonFreeGlassPriceText);
         Nest(view.buttonFreePencil, view.buttonFreePencilImage, view.buttonFreePencilPriceText);
         foreach (var effect in view.starEffects.Concat(view.confetti)) effect.SetActive(false);
+        foreach (var button in new[] { view.buttonGacha, view.buttonGachaBall, view.buttonFreeWater, view.buttonFreeGlass, view.buttonFreePencil, view.buttonRateUs })
+            button.gameObject.SetActive(false);
         return view.gameObject;
     }
 

@@ -10,6 +10,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// The one entry that the host and the tests call: each Frame() runs 1/60 s of game time without real waiting.
+    /// Scene loads and unloads asked for during a frame happen at its end, as do destructions.
     /// Scenes and prefabs are built by the tables given in <see cref="scenes"/> and <see cref="prefabs"/>.
     /// </summary>
     public static class PlayerLoop
@@ -59,7 +60,6 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.Advance();
-            ProcessSceneOperations();
             foreach (var mb in behaviours.ToArray())
             {
                 if (!mb.destroyed && mb.awoken && !mb.started && mb.isActiveAndEnabled)
@@ -78,6 +78,7 @@ namespace UnityEngine
             DG.Tweening.DOTween.Update(Time.deltaTime);
             Physics2D.Simulate(Time.deltaTime);
             ResumeRoutines(true);
+            ProcessSceneOperations();
             ProcessDestroys();
             Input.EndFrame();
         }
