@@ -96,6 +96,12 @@ public static class Scenes
     {
         var view = Add<MainFlowView>("main");
         view.tutorialGacha.gameObject.AddComponent<Image>();
+        var icon = view.buttonHint.gameObject.AddComponent<HintSkipIcon>();
+        icon.image = view.buttonHint.image;
+        Fill(icon);
+        var label = new GameObject("buttonHintLabel").AddComponent<HintSkipText>();
+        label.text = label.GetComponent<TextMeshProUGUI>();
+        label.transform.SetParent(view.buttonHint.transform, false);
         Nest(view.panelGame, view.ink, view.inkText, view.buttonHint, view.panelTimer, view.tutorialHandHint);
         Nest(view.panelGame, view.inkStars);
         Nest(view.buttonHint, view.buttonHintInventory, view.buttonHintBuy, view.buttonHintFree, view.buttonHintVideo, view.buttonHintPriceText, view.hintQuantityText);
