@@ -130,17 +130,19 @@ public static class Scenes
     {
         var shop = Add<ShopController>("Shop");
         shop.tabGroup.onTabChanged.AddListener(shop.OnTabChanged);
-        var coinsPage = shop.tabGroup.pages[0].page;
-        Nest(coinsPage, shop.panelCoins, shop.buttonBundle1, shop.buttonBundleStarter, shop.buttonBundleSuper, shop.buttonBundleSnow);
-        Nest(coinsPage, shop.buttonWatchVideo);
+        var pages = shop.tabGroup.pages;
+        Nest(shop, shop.panelCoins, pages[2].page);
+        Nest(shop.panelCoins, pages[0].page, pages[1].page);
+        pages[2].page.gameObject.SetActive(false);
+        Nest(pages[0].page, shop.buttonBundle1, shop.buttonBundleStarter, shop.buttonBundleSuper, shop.buttonBundleSnow);
+        Nest(pages[1].page, shop.buttonWatchVideo);
         for (int i = 0; i < shop.buttonWatchVideo.Length; i++) Nest(shop.buttonWatchVideo[i], shop.watchVideoRewardText[i]);
-        for (int i = 1; i <= 4; i++) Product(shop.panelCoins.gameObject, "coins." + i, true);
+        for (int i = 1; i <= 4; i++) Product(pages[1].page.gameObject, "coins." + i, true);
         Product(shop.buttonBundle1.gameObject, "bundle.1", false);
         Product(shop.buttonBundleStarter.gameObject, AppController.IAPBundleStarter, false);
         Product(shop.buttonBundleSuper.gameObject, AppController.IAPBundleSuper, false);
         Product(shop.buttonBundleSnow.gameObject, AppController.IAPBundleSnow, false);
-        var vipPage = shop.tabGroup.pages[2].page;
-        Nest(vipPage, shop.perkRewardCoinsText, shop.perkRewardHintsText, shop.perkBonusCoinsText, shop.vipWeekly, shop.vipMonthly, shop.vipYearly, shop.panelTrial, shop.panelAgreementiOS);
+        Nest(pages[2].page, shop.perkRewardCoinsText, shop.perkRewardHintsText, shop.perkBonusCoinsText, shop.vipWeekly, shop.vipMonthly, shop.vipYearly, shop.panelTrial, shop.panelAgreementiOS);
         Nest(shop.panelTrial, shop.trialText);
         var agreement = new GameObject("agreementText").AddComponent<TextMeshProLink>().GetComponent<TextMeshProUGUI>();
         agreement.transform.SetParent(shop.panelAgreementiOS, false);
