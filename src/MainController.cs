@@ -9,7 +9,8 @@ using TMPro;
 namespace Water
 {
     /// <summary>
-    /// The home screen of the Main scene: the level, the water, glass and pencil in use, the bundle promo and Play.
+    /// The home screen of the Main scene: the level, the water, glass and pencil in use, the bundle promo, Play and
+    /// the VIP screen.
     /// </summary>
     public class MainController : SceneSingleton<MainController>
     {
@@ -53,6 +54,11 @@ namespace Water
                 panelHome.gameObject.SetActive(false);
                 SceneManager.LoadScene("Game", LoadSceneMode.Additive);
             });
+        }
+
+        public void OpenSubscription()
+        {
+            SceneManager.LoadScene("Subscription", LoadSceneMode.Additive);
         }
 
         public void UpdateObjects()

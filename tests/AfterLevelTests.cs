@@ -254,7 +254,7 @@ public class AfterLevelTests : GameTest
         Assert.Contains("[Ads] interstitial shown", Log);
 
         Do("tap MainFlowView.SkipLevel", "wait 1");
-        Assert.Single(Log.Split('\n').Where(l => l.StartsWith("[Ads] interstitial shown")));
+        Assert.Single(Log.Split('\n'), l => l.StartsWith("[Ads] interstitial shown"));
         Assert.Equal(3, GameController.Instance.CurrentLevel);
     }
 }

@@ -82,6 +82,7 @@ public abstract class GameTest : IDisposable
     {
         Console.SetOut(console);
         foreach (var e in PlayerLoop.errors) Console.WriteLine("GAME ERROR: " + e);
+        if (Environment.GetEnvironmentVariable("WATER_TEST_LOG") != null) Console.WriteLine(Log);
         Assert.Empty(PlayerLoop.errors);
     }
 }

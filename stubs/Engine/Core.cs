@@ -241,15 +241,18 @@ namespace UnityEngine
 
     /// <summary>
     /// A real HTTP GET. The WATER_URL_MAP setting ("host=http://127.0.0.1:port,...") sends a host to another base address.
-    /// A frame that asks an unfinished request waits up to one frame of real time for it.
+    /// As in Unity, it is not done in the frame that made it; a later frame that asks an unfinished request waits up
+    /// to one frame of real time for it.
     /// </summary>
     public class WWW : CustomYieldInstruction
     {
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         readonly Task<(string text, string error)> request;
+        readonly int frame = Time.frameCount;
 
         public WWW(string url)
         {
+            Debug.Log("[WWW] GET " + url);
             request = Get(Map(url));
         }
 
@@ -257,6 +260,7 @@ namespace UnityEngine
         {
             get
             {
+                if (Time.frameCount == frame) return false;
                 if (!request.IsCompleted) request.Wait(TimeSpan.FromSeconds(PlayerLoop.Step));
                 return request.IsCompleted;
             }
