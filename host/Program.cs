@@ -66,23 +66,23 @@ public static class Program
                 break;
             case "tap":
                 Tap(words[1], words.Length > 2 ? words[2] : null);
-                PlayerLoop.Frame();
+                Settle();
                 break;
             case "key":
                 Input.ReleaseKey((KeyCode)Enum.Parse(typeof(KeyCode), rest));
-                PlayerLoop.Frame();
+                Settle();
                 break;
             case "draw":
                 Draw(words.Skip(1).Select(Point).ToArray());
                 break;
             case "popup":
                 if (!MNPopup.Press(rest)) Console.WriteLine("?? no open popup has a button " + rest);
-                PlayerLoop.Frame();
+                Settle();
                 break;
             case "pause":
             case "resume":
                 PlayerLoop.SendToAll("OnApplicationPause", words[0] == "pause");
-                PlayerLoop.Frame();
+                Settle();
                 break;
             case "show":
                 Show();
@@ -95,7 +95,25 @@ public static class Program
         }
     }
 
-    /// <summary>What a button does: a public method of the component on an active object, or of the one so named.</summary>
+    /// <summary>
+    /// A frame, then more while a fade runs or a scene loads (10 s at most), as a player waits for the screen to settle;
+    /// after a load, one more frame so that its objects start.
+    /// </summary>
+    static void Settle()
+    {
+        for (int frames = 0; frames < 600 && !PlayerLoop.QuitRequested; frames++)
+        {
+            bool loading = PlayerLoop.IsLoading;
+            PlayerLoop.Frame();
+            if (loading) PlayerLoop.Frame();
+            if (!PlayerLoop.IsLoading && (PanelFade.Instance == null || !PanelFade.Instance.isFading)) return;
+        }
+    }
+
+    /// <summary>
+    /// What a button does: a public method of the component on an active object, or of the one so named. Its argument
+    /// is a value, screen point "x,y" for a pointer event, or the name of an object for a component.
+    /// </summary>
     static void Tap(string target, string argument)
     {
         int dot = target.LastIndexOf('.');
@@ -134,6 +152,12 @@ public static class Program
                 Input.SetMouse(position, false);
                 values = new object[] { new PointerEventData { position = position } };
             }
+            else if (typeof(Component).IsAssignableFrom(type))
+            {
+                var named = PlayerLoop.All<Transform>().FirstOrDefault(t => t.gameObject.activeInHierarchy && t.name == argument);
+                if (named == null) throw new InvalidOperationException("no active object named " + argument);
+                values = new object[] { named.GetComponent(type) };
+            }
             else
             {
                 values = new[] { Convert.ChangeType(argument, type, CultureInfo.InvariantCulture) };
@@ -171,17 +195,22 @@ public static class Program
             PlayerLoop.Frame();
         }
         Input.SetMouse(points[points.Length - 1], false);
-        PlayerLoop.Frame();
+        Settle();
     }
 
     static void Show()
     {
         var app = AppController.Instance;
         Console.WriteLine("scenes: " + string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name)));
-        Console.WriteLine("level " + app.CurrentLevel + " | coins " + app.Coins + " | hints " + app.Hints + " | stars " + app.CurrentStars);
+        Console.WriteLine("level " + app.CurrentLevel + " | coins " + app.Coins + " | hints " + app.Hints + " | stars " + app.CurrentStars +
+            " | water " + Cosmetics.GetUsedWater().id + " | glass " + Cosmetics.GetUsedGlass().id + " | pencil " + Cosmetics.GetUsedPencil().id);
+        if (WaterCamera.Instance != null) Console.WriteLine("  water colour: " + WaterCamera.Instance.waterMaterial.color);
+        var tiles = PlayerLoop.All<CosmeticWaterItem>().Where(t => t.gameObject.activeInHierarchy).ToArray();
+        if (tiles.Length > 0)
+            Console.WriteLine("  tiles: " + string.Join(", ", tiles.Select(t => t.id + " " + (t.panelEquipped.activeSelf ? "equipped" : t.panelUnlocked.activeSelf ? "unlocked" : "locked " + t.textPrice.text))));
         foreach (var text in PlayerLoop.All<TextMeshProUGUI>())
         {
-            if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text))
+            if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text) && text.GetComponentInParent<CosmeticWaterItem>() == null)
                 Console.WriteLine("  " + text.gameObject.scene.name + " " + text.name + ": " + text.text);
         }
         var view = PlayerLoop.All<Water.Flows.Views.MainFlowView>().FirstOrDefault();

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Five;
 using Hcg;
 using UnityEngine;
@@ -65,5 +66,20 @@ public class BootTests : GameTest
         Do("key Escape", "popup YES");
         Assert.True(PlayerLoop.QuitRequested);
         Assert.True(File.Exists(Path.Combine(data, "prefs.json")));
+    }
+
+    [Fact]
+    public void ButtonPunchesOnceWhileItTweensAndClicksEachTime()
+    {
+        Boot();
+        var levelText = MainController.Instance.levelText.transform;
+        Do("tap AppController.OnButtonExClicked levelText");
+        Assert.True(DG.Tweening.DOTween.IsTweening(levelText));
+        Do("wait 0.1");
+        Assert.NotEqual(1f, levelText.localScale.x);
+        Do("tap AppController.OnButtonExClicked levelText", "wait 0.15");
+        Assert.Equal(1f, levelText.localScale.x, 3);
+        Assert.False(DG.Tweening.DOTween.IsTweening(levelText));
+        Assert.Equal(2, Log.Split('\n').Count(l => l == "[Sound] soundClick"));
     }
 }

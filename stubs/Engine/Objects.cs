@@ -11,6 +11,7 @@ namespace UnityEngine
     {
         string objectName;
         internal bool destroyed;
+        internal bool destroying;
 
         public virtual string name { get { return objectName; } set { objectName = value; } }
 
@@ -139,6 +140,16 @@ namespace UnityEngine
         public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
+
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var c = t.GetComponent(typeof(T));
+                if (c != null) return (T)(object)c;
+            }
+            return default;
+        }
         public bool CompareTag(string value) => go.CompareTag(value);
         public void SendMessage(string methodName, object value = null) => go.SendMessage(methodName, value);
 

@@ -31,6 +31,9 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; internal set; }
 
+        /// <summary>A scene load or unload is waiting for the end of the frame.</summary>
+        public static bool IsLoading => sceneOperations.Count > 0;
+
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<MonoBehaviour> pendingAwake = new List<MonoBehaviour>();
@@ -62,7 +65,7 @@ namespace UnityEngine
             Time.Advance();
             foreach (var mb in behaviours.ToArray())
             {
-                if (!mb.destroyed && mb.awoken && !mb.started && mb.isActiveAndEnabled)
+                if (!mb.destroyed && !mb.destroying && mb.awoken && !mb.started && mb.isActiveAndEnabled)
                 {
                     mb.started = true;
                     if (Invoke(mb, "Start", null, out object result) && result is IEnumerator routine)
@@ -71,7 +74,7 @@ namespace UnityEngine
             }
             foreach (var mb in behaviours.ToArray())
             {
-                if (!mb.destroyed && mb.started && mb.isActiveAndEnabled)
+                if (!mb.destroyed && !mb.destroying && mb.started && mb.isActiveAndEnabled)
                     Call(mb, "Update");
             }
             ResumeRoutines(false);
@@ -332,6 +335,9 @@ namespace UnityEngine
             if (obj is GameObject || obj is Component)
             {
                 if (!pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
+                if (obj is GameObject go)
+                    foreach (var c in go.transform.SelfAndDescendants().SelectMany(o => o.components)) c.destroying = true;
+                obj.destroying = true;
             }
             else
             {
