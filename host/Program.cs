@@ -101,13 +101,17 @@ public static class Program
     /// </summary>
     static void Settle()
     {
+        bool loaded = false;
+        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> onLoaded = (scene, mode) => loaded = true;
+        SceneManager.sceneLoaded += onLoaded;
         for (int frames = 0; frames < 600 && !PlayerLoop.QuitRequested; frames++)
         {
-            bool loading = PlayerLoop.IsLoading;
+            loaded = false;
             PlayerLoop.Frame();
-            if (loading) PlayerLoop.Frame();
-            if (!PlayerLoop.IsLoading && (PanelFade.Instance == null || !PanelFade.Instance.isFading)) return;
+            if (loaded) PlayerLoop.Frame();
+            if (!PlayerLoop.IsLoading && (PanelFade.Instance == null || !PanelFade.Instance.isFading)) break;
         }
+        SceneManager.sceneLoaded -= onLoaded;
     }
 
     /// <summary>
