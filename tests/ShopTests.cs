@@ -53,7 +53,7 @@ public class ShopTests : GameTest
         Do("tap IAPItem[coins.2].OnClick", "tap IAPItem[coins.2].OnClick");
         Assert.Equal(10000, AppController.Instance.Coins);
         Assert.Equal(10000, SecurePrefs.GetLong(AppController.TkCoinFromIAP));
-        Assert.Contains("[Tracker] player.iap {session=1, level=1, currentTotalStar=0, iapID=" + Id("coins.2") + ", iapCoin=5000, iapHint=0}", Log);
+        Assert.Contains("[Tracker] player.iap {level=1, currentTotalStar=0, iapID=" + Id("coins.2") + ", iapCoin=5000, iapHint=0}", Log);
     }
 
     [Fact]

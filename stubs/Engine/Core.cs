@@ -34,22 +34,19 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Escape, Space, Return }
+    public enum KeyCode { None, Escape, Space }
 
     /// <summary>Keys and the mouse are set by the host or a test for the coming frame.</summary>
     public static class Input
     {
         static readonly HashSet<KeyCode> keysUp = new HashSet<KeyCode>();
         static bool mouseHeld;
-        static bool mouseHeldBefore;
 
         public static bool multiTouchEnabled { get; set; }
         public static Vector3 mousePosition { get; private set; }
 
         public static bool GetKeyUp(KeyCode key) => keysUp.Contains(key);
         public static bool GetMouseButton(int button) => button == 0 && mouseHeld;
-        public static bool GetMouseButtonDown(int button) => button == 0 && mouseHeld && !mouseHeldBefore;
-        public static bool GetMouseButtonUp(int button) => button == 0 && !mouseHeld && mouseHeldBefore;
 
         /// <summary>The key goes up during the coming frame.</summary>
         public static void ReleaseKey(KeyCode key) => keysUp.Add(key);
@@ -60,16 +57,12 @@ namespace UnityEngine
             mouseHeld = held;
         }
 
-        internal static void EndFrame()
-        {
-            keysUp.Clear();
-            mouseHeldBefore = mouseHeld;
-        }
+        internal static void EndFrame() => keysUp.Clear();
 
         internal static void Reset()
         {
             keysUp.Clear();
-            mouseHeld = mouseHeldBefore = false;
+            mouseHeld = false;
             mousePosition = Vector3.zero;
         }
     }
@@ -142,7 +135,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("WARNING: " + message);
 
         public static void LogError(object message)
         {
@@ -231,20 +223,12 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
     /// <summary>
     /// A real HTTP GET. The WATER_URL_MAP setting ("host=http://127.0.0.1:port,...") sends a host to another base address.
     /// As in Unity, it is not done in the frame that made it; a later frame that asks an unfinished request waits up
     /// to one frame of real time for it.
     /// </summary>
-    public class WWW : CustomYieldInstruction
+    public class WWW
     {
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         readonly Task<(string text, string error)> request;
@@ -268,7 +252,6 @@ namespace UnityEngine
 
         public string text => isDone ? request.Result.text : null;
         public string error => isDone ? request.Result.error : null;
-        public override bool keepWaiting => !isDone;
 
         static string Map(string url)
         {

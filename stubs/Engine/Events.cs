@@ -14,8 +14,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -28,7 +26,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {

@@ -167,7 +167,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Min(params float[] values) { float m = values[0]; foreach (var v in values) m = Math.Min(m, v); return m; }
         public static float Abs(float f) => Math.Abs(f);
-        public static float Clamp01(float f) => Math.Clamp(f, 0f, 1f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);

@@ -31,8 +31,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
         public static T Instantiate<T>(T original) where T : Object => PlayerLoop.Instantiate(original);
         public static void DontDestroyOnLoad(Object target) => PlayerLoop.DontDestroyOnLoad(target);
-        public static T FindObjectOfType<T>() where T : class => PlayerLoop.Find(typeof(T)).FirstOrDefault() as T;
-        public static T[] FindObjectsOfType<T>() where T : class => PlayerLoop.Find(typeof(T)).Cast<T>().ToArray();
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -118,12 +116,6 @@ namespace UnityEngine
                 Debug.LogError("SendMessage " + methodName + " has no receiver on " + name);
         }
 
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver)
-        {
-            foreach (var go in transform.SelfAndDescendants().ToArray())
-                if (go.activeInHierarchy) go.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-
         public override string ToString() => name;
     }
 
@@ -151,7 +143,6 @@ namespace UnityEngine
             return default;
         }
         public bool CompareTag(string value) => go.CompareTag(value);
-        public void SendMessage(string methodName, object value = null) => go.SendMessage(methodName, value);
 
         /// <summary>Called by the stand-in when the component's object is enabled, disabled or destroyed.</summary>
         internal virtual void OnStateChanged() { }
@@ -177,7 +168,6 @@ namespace UnityEngine
         internal bool enabledCalled;
 
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
     }
 
     public class Transform : Component, IEnumerable

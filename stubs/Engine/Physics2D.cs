@@ -42,10 +42,7 @@ namespace UnityEngine
         }
     }
 
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius = 0.5f;
-    }
+    public class CircleCollider2D : Collider2D { }
 
     public class SurfaceEffector2D : Behaviour
     {

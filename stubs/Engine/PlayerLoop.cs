@@ -57,7 +57,6 @@ namespace UnityEngine
             public int yieldFrame = -1;
             public bool atEndOfFrame;
             public Coroutine waitOn;
-            public Func<bool> waitUntil;
         }
 
         public static void Frame()
@@ -488,15 +487,6 @@ namespace UnityEngine
             return routine.handle;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var routine in routines.Where(r => r.owner == (object)owner).ToArray())
-            {
-                routine.handle.done = true;
-                routines.Remove(routine);
-            }
-        }
-
         static void ResumeRoutines(bool endOfFrame)
         {
             foreach (var routine in routines.ToArray())
@@ -516,7 +506,6 @@ namespace UnityEngine
                 if (routine.yieldFrame == Time.frameCount && !endOfFrame) continue;
                 if (routine.wakeTime > Time.timeAsDouble) continue;
                 if (routine.waitOn != null && !routine.waitOn.done) continue;
-                if (routine.waitUntil != null && !routine.waitUntil()) continue;
                 Advance(routine);
                 if (routine.handle.done) routines.Remove(routine);
             }
@@ -527,7 +516,6 @@ namespace UnityEngine
             routine.wakeTime = 0;
             routine.atEndOfFrame = false;
             routine.waitOn = null;
-            routine.waitUntil = null;
             routine.yieldFrame = Time.frameCount;
             while (routine.stack.Count > 0)
             {
@@ -558,9 +546,6 @@ namespace UnityEngine
                         return;
                     case Coroutine other:
                         routine.waitOn = other;
-                        return;
-                    case CustomYieldInstruction custom:
-                        routine.waitUntil = () => !custom.keepWaiting;
                         return;
                     case IEnumerator nested:
                         routine.stack.Push(nested);

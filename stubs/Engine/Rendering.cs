@@ -37,8 +37,6 @@ namespace UnityEngine
 
         public void Apply() { }
 
-        public Color32 GetPixel32(int x, int y) => pixels[y * width + x];
-
         public byte[] EncodeToPNG()
         {
             var builder = PngBuilder.Create(width, height, true);
@@ -125,13 +123,6 @@ namespace UnityEngine
             float unit = 2f * orthographicSize / Screen.height;
             var p = transform.position;
             return new Vector3(p.x + (point.x - Screen.width * 0.5f) * unit, p.y + (point.y - Screen.height * 0.5f) * unit, 0);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 point)
-        {
-            float unit = 2f * orthographicSize / Screen.height;
-            var p = transform.position;
-            return new Vector3((point.x - p.x) / unit + Screen.width * 0.5f, (point.y - p.y) / unit + Screen.height * 0.5f, 0);
         }
     }
 

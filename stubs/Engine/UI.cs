@@ -1,9 +1,7 @@
 // Stand-in for Unity UI (UnityEngine.UI, UnityEngine.EventSystems) and TextMeshPro (TMPro): plain holders of their values.
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {

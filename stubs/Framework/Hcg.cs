@@ -147,7 +147,7 @@ namespace Hcg
 
         public static Dictionary<string, object> PayloadBasic()
         {
-            var payload = new Dictionary<string, object> { { "session", SecurePrefs.GetLong("session_order") } };
+            var payload = new Dictionary<string, object>();
             onPayloadBasicCreated?.Invoke(payload);
             return payload;
         }
