@@ -37,7 +37,7 @@ public class SubscriptionTests : GameTest
     void Subscribe()
     {
         IAPManager.Instance.Pay(AppController.IapId(AppController.IAPSubscriptionWeekly), DateTime.UtcNow);
-        Do("tap AppController.OpenShop", "wait 1", "tap TabGroup.OpenTab 2", "tap ShopController.SubscribeWeekly", "popup OK", "wait 0.5");
+        Do("tap AppController.OpenShop", "wait 1", "tap TabGroup.OpenTab 2", "tap ShopVIPItem[vipWeekly].OnClick", "popup OK", "wait 0.5");
     }
 
     [Fact]

@@ -118,12 +118,12 @@ namespace UnityEngine
         {
             foreach (var mb in behaviours.ToArray())
             {
-                if (!mb.destroyed && mb.awoken && mb.gameObject.activeInHierarchy)
+                if (!mb.destroyed && !mb.destroying && mb.awoken && mb.gameObject.activeInHierarchy)
                     Call(mb, methodName, value == null ? null : new[] { value });
             }
         }
 
-        public static IEnumerable<Component> Find(Type type)
+        internal static IEnumerable<Component> Find(Type type)
         {
             foreach (var go in objects.ToArray())
             {
@@ -198,7 +198,7 @@ namespace UnityEngine
         }
 
         /// <summary>Creates objects as one batch: Awake and OnEnable run once all of them exist.</summary>
-        public static T Build<T>(Func<T> builder)
+        static T Build<T>(Func<T> builder)
         {
             buildDepth++;
             T result;
