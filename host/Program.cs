@@ -36,11 +36,12 @@ public static class Program
             {
                 Execute(line);
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException)
+            catch (Exception e)
             {
                 Console.WriteLine("?? " + e.Message);
             }
         }
+        if (!PlayerLoop.QuitRequested) Application.Quit();
         return 0;
     }
 
@@ -134,9 +135,9 @@ public static class Program
         var component = PlayerLoop.All<Component>().FirstOrDefault(c => c.gameObject.activeInHierarchy && Named(c.GetType(), typeName) &&
             (objectName == null || c.gameObject.name == objectName));
         if (component == null) throw new InvalidOperationException("no active " + target.Substring(0, dot) + " to tap");
-        if (!Hcg.HcgController.Instance.IsInputEnabled)
+        if (!Hcg.HcgController.Instance.IsInputEnabled || MNPopup.open.Count > 0)
         {
-            Console.WriteLine("?? input is disabled: the tap does nothing");
+            Console.WriteLine(MNPopup.open.Count > 0 ? "?? a popup is open: press one of its buttons" : "?? input is disabled: the tap does nothing");
             return;
         }
 
@@ -209,6 +210,8 @@ public static class Program
         Console.WriteLine("level " + app.CurrentLevel + " | coins " + app.Coins + " | hints " + app.Hints + " | stars " + app.CurrentStars +
             " | water " + Cosmetics.GetUsedWater().id + " | glass " + Cosmetics.GetUsedGlass().id + " | pencil " + Cosmetics.GetUsedPencil().id);
         if (WaterCamera.Instance != null) Console.WriteLine("  water colour: " + WaterCamera.Instance.waterMaterial.color);
+        foreach (var glass in PlayerLoop.All<Water.Items.Glass>())
+            Console.WriteLine("  glass: " + glass.Drops + " of " + glass.data.water + " drops");
         var tiles = PlayerLoop.All<CosmeticWaterItem>().Where(t => t.gameObject.activeInHierarchy).ToArray();
         if (tiles.Length > 0)
             Console.WriteLine("  tiles: " + string.Join(", ", tiles.Select(t => t.id + " " + (t.panelEquipped.activeSelf ? "equipped" : t.panelUnlocked.activeSelf ? "unlocked" : "locked " + t.textPrice.text))));

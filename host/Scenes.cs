@@ -66,8 +66,11 @@ public static class Scenes
         new GameObject("AudioManager").AddComponent<AudioManager>();
         Add<AppController>("AppController");
         Add<CurrencyEffectController>("CurrencyEffectController");
-        var main = Add<MainController>("MainController");
-        Nest(main.panelHome, main.levelText, main.promo, main.waterImage, main.glassImage, main.glassFaceImage, main.pencilImage);
+        var home = new GameObject("MainController");
+        home.AddComponent<RectTransform>();
+        var main = home.AddComponent<MainController>();
+        main.panelHome = (RectTransform)home.transform;
+        Fill(main).backgroundCanvas.transform.SetParent(null);
         var coins = Add<PanelCoins>("PanelCoins");
         coins.transform.position = new Vector3(900, 1850);
         coins.text.name = "coins";

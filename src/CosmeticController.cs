@@ -5,7 +5,8 @@ using UnityEngine.SceneManagement;
 namespace Water
 {
     /// <summary>
-    /// The Cosmetic screen: one tile per water, all refreshed after a tile is clicked or its limited time ends.
+    /// The Cosmetic screen: one tile per water, all refreshed after a tile is clicked or its limited time ends. Escape
+    /// closes it while it is the top screen.
     /// </summary>
     public class CosmeticController : MonoBehaviour
     {
@@ -46,7 +47,7 @@ namespace Water
 
         void Update()
         {
-            if (Input.GetKeyUp(KeyCode.Escape))
+            if (Input.GetKeyUp(KeyCode.Escape) && SceneManager.GetSceneAt(SceneManager.sceneCount - 1).name == "Cosmetic")
             {
                 Back();
             }

@@ -37,6 +37,7 @@ namespace Water
         {
             // Unloads its own scene by name, so the same component serves any tutorial scene.
             SceneManager.UnloadSceneAsync(gameObject.scene.name);
+            Five.Singleton<Hcg.HcgController>.Instance.EnableInput();
         }
 
         void Update()

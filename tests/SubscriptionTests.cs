@@ -72,13 +72,17 @@ public class SubscriptionTests : GameTest
     public void SubscriptionMultipliesWheelAndVideoCoinsAndMarksOnlyItsPlan()
     {
         Boot(subscriptionServer: address);
+        IAPManager.Instance.SetPrice(AppController.IapId(AppController.IAPSubscriptionMonthly), "$9.99");
+        IAPManager.Instance.Pay(AppController.IapId(AppController.IAPSubscriptionWeekly), DateTime.UtcNow, true);
         Subscribe();
+        Assert.True(AppController.Instance.HasSubscribedTrial);
         Do("tap TabGroup.OpenTab 2");
         var shop = Find<ShopController>();
         Assert.True(shop.vipWeekly.check.gameObject.activeSelf);
         Assert.False(shop.vipMonthly.check.gameObject.activeSelf);
         Assert.False(shop.vipYearly.check.gameObject.activeSelf);
         Assert.Equal("6 Days", shop.vipWeekly.timerText.text);
+        Assert.Equal("$9.99", shop.vipMonthly.priceText.text);
 
         Do("tap ShopController.WatchVideo", "popup Ok");
         Assert.Equal(130, AppController.Instance.Coins);
@@ -89,15 +93,17 @@ public class SubscriptionTests : GameTest
     }
 
     [Fact]
-    public void ExpiredPlanStopsTheSubscriptionAfterItsLastGrant()
+    public void ExpiredPlanGrantsNothingAndKeepsTheAds()
     {
         Boot(subscriptionServer: address);
         IAPManager.Instance.Pay(AppController.IapId(AppController.IAPSubscriptionWeekly), DateTime.UtcNow.AddDays(-8));
         Do("pause", "resume", "wait 0.5");
 
         Assert.False(AppController.Instance.IsSubscribing);
-        Assert.Equal(150, AppController.Instance.GetUnredeemedSubscriptionRewardCoins());
+        Assert.Equal(string.Empty, AppController.Instance.SubscriptionId);
+        Assert.Equal(0, AppController.Instance.GetUnredeemedSubscriptionRewardCoins());
         Assert.False(HcgController.Instance.HasRemoveAds);
+        Assert.Equal(1f, AppController.Instance.CoinMultiplier);
     }
 
     [Fact]

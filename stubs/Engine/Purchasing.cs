@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.Purchasing
 {
-    public enum Result { True, False, Unsupported }
+    public enum Result { True, False }
 
     public class SubscriptionInfo
     {
@@ -21,7 +21,7 @@ namespace UnityEngine.Purchasing
         public string getProductId() => productId;
         public DateTime getExpireDate() => expireDate;
         public TimeSpan getRemainingTime() => expireDate - DateTime.UtcNow;
-        public Result isSubscribed() => Result.True;
+        public Result isSubscribed() => DateTime.UtcNow < expireDate ? Result.True : Result.False;
         public Result isFreeTrial() => freeTrial ? Result.True : Result.False;
         public Result isIntroductoryPricePeriod() => Result.False;
     }

@@ -6,7 +6,7 @@ using BigGustave;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { ARGB32, RGBA32 }
+    public enum TextureFormat { ARGB32 }
 
     public class Texture : Object
     {
@@ -169,7 +169,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 value) => positions[index] = value;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class Canvas : Behaviour { }

@@ -182,7 +182,6 @@ namespace Five
 
         public static byte[] GetBytes(string key)
         {
-            if (pending.TryGetValue(key, out var bytes)) return bytes;
             string file = string.IsNullOrEmpty(Folder) ? null : Path.Combine(Folder, key + ".bin");
             return file != null && File.Exists(file) ? File.ReadAllBytes(file) : null;
         }

@@ -15,6 +15,7 @@ namespace Five
 
         readonly Dictionary<string, DateTime> receipts = new Dictionary<string, DateTime>();
         readonly Dictionary<string, string> prices = new Dictionary<string, string>();
+        readonly HashSet<string> trials = new HashSet<string>();
 
         public bool IsInitialized { get; private set; }
 
@@ -49,11 +50,15 @@ namespace Five
         {
             if (!receipts.TryGetValue(id, out var paid) || !id.Contains("subscription")) return null;
             var expiry = id.Contains("yearly") ? paid.AddYears(1) : id.Contains("monthly") ? paid.AddMonths(1) : paid.AddDays(7);
-            return new SubscriptionInfo(id, expiry, false);
+            return new SubscriptionInfo(id, expiry, trials.Contains(id));
         }
 
-        /// <summary>Tests only: the product counts as paid from the given time.</summary>
-        internal void Pay(string id, DateTime paidAt) => receipts[id] = paidAt;
+        /// <summary>Tests only: the product counts as paid from the given time; a subscription may be a free trial.</summary>
+        internal void Pay(string id, DateTime paidAt, bool freeTrial = false)
+        {
+            receipts[id] = paidAt;
+            if (freeTrial) trials.Add(id);
+        }
 
         /// <summary>Tests only: the price the store shows.</summary>
         internal void SetPrice(string id, string price) => prices[id] = price;
