@@ -53,6 +53,11 @@ public class BootTests : GameTest
 
         Do("key Escape", "wait 0.1");
         Assert.False(Loaded("TutorialStars"));
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("TutorialStars", UnityEngine.SceneManagement.LoadSceneMode.Additive);
+        Do("wait 0.1", "key Escape");
+        Assert.False(Loaded("TutorialStars"));
+        Assert.True(HcgController.Instance.IsInputEnabled);
     }
 
     [Fact]
