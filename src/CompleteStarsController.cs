@@ -1,22 +1,12 @@
-using System;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 using Five;
 
 namespace Water
 {
     /// <summary>
-    /// Offers the third star for a rewarded video; the callback says whether it was watched.
+    /// Offers the third star for a rewarded video.
     /// </summary>
-    public class CompleteStarsController : SceneSingleton<CompleteStarsController>
+    public class CompleteStarsController : RewardedOfferController<CompleteStarsController>
     {
-        Action<bool> callback;
-
-        public void SetCallback(Action<bool> callback)
-        {
-            this.callback = callback;
-        }
-
         void Start()
         {
             SecurePrefs.AddLong(AppController.TkCollectStarIcon, 1);
@@ -30,29 +20,6 @@ namespace Water
                 SecurePrefs.AddLong(AppController.TkCollectStarWatch, 1);
                 Close(true);
             }, "complete_stars");
-        }
-
-        public void Skip()
-        {
-            Close(false);
-        }
-
-        void Close(bool watched)
-        {
-            SceneManager.UnloadSceneAsync("CompleteStars");
-            if (callback != null)
-            {
-                callback(watched);
-                callback = null;
-            }
-        }
-
-        void Update()
-        {
-            if (Input.GetKeyUp(KeyCode.Escape))
-            {
-                Skip();
-            }
         }
     }
 }
