@@ -31,10 +31,10 @@ namespace DG.Tweening
 
         internal bool IsAlive => !killed && !complete;
 
-        /// <summary>Moves the tween on by dt; true once it has completed.</summary>
-        internal bool Step(float dt)
+        /// <summary>Moves the tween on by dt.</summary>
+        internal void Step(float dt)
         {
-            if (!IsAlive) return complete;
+            if (!IsAlive) return;
             if (!started)
             {
                 started = true;
@@ -44,25 +44,25 @@ namespace DG.Tweening
             while (true)
             {
                 float position = duration <= 0 ? 1f : Math.Min(elapsed / duration, 1f);
-                Apply(position, dt);
-                if (killed) return false;
+                Apply(position);
+                if (killed) return;
                 onUpdate?.Invoke();
-                if (elapsed < duration) return false;
+                if (elapsed < duration) return;
                 completedLoops++;
                 if (loops >= 0 && completedLoops >= loops)
                 {
                     complete = true;
                     onComplete?.Invoke();
-                    return true;
+                    return;
                 }
                 elapsed -= Math.Max(duration, 1e-4f);
                 Rewind();
-                if (elapsed <= 0) return false;
+                if (elapsed <= 0) return;
             }
         }
 
         internal abstract void Startup();
-        internal abstract void Apply(float position, float dt);
+        internal abstract void Apply(float position);
         internal virtual void Rewind() { }
         internal virtual bool Targets(object value) => ReferenceEquals(target, value);
 
@@ -77,7 +77,7 @@ namespace DG.Tweening
                 Startup();
             }
             elapsed = duration;
-            Apply(1f, 0f);
+            Apply(1f);
             complete = true;
             if (withCallbacks) onComplete?.Invoke();
         }
@@ -116,18 +116,13 @@ namespace DG.Tweening
         }
 
         internal override void Startup() => startup();
-        internal override void Apply(float position, float dt) => apply(position);
+        internal override void Apply(float position) => apply(position);
         internal override void Rewind() => startup();
     }
 
     public sealed class Sequence : Tween
     {
         readonly List<(float start, Tween tween)> items = new List<(float, Tween)>();
-
-        internal Sequence()
-        {
-            ease = Ease.Linear;
-        }
 
         internal void Add(Tween tween, float start)
         {
@@ -138,7 +133,7 @@ namespace DG.Tweening
 
         internal override void Startup() { }
 
-        internal override void Apply(float position, float dt)
+        internal override void Apply(float position)
         {
             foreach (var (start, tween) in items)
             {
