@@ -48,9 +48,9 @@ public static class Scenes
         PlayerLoop.prefabs["Items/ConveyorStatic"] = Conveyor;
         PlayerLoop.prefabs["Items/Ball1"] = () => Falling(Body<Ball1>("Ball1")).gameObject;
         PlayerLoop.prefabs["Items/Ball2"] = () => Falling(Body<Ball2>("Ball2")).gameObject;
-        PlayerLoop.prefabs["Items/BallStatic1"] = () => Solid(Body<BallStatic1>("BallStatic1")).gameObject;
-        PlayerLoop.prefabs["Items/BallStatic2"] = () => Solid(Body<BallStatic2>("BallStatic2")).gameObject;
-        PlayerLoop.prefabs["Items/BallStatic3"] = () => Solid(Body<BallStatic3>("BallStatic3")).gameObject;
+        PlayerLoop.prefabs["Items/BallStatic1"] = () => Round(Body<BallStatic1>("BallStatic1")).gameObject;
+        PlayerLoop.prefabs["Items/BallStatic2"] = () => Round(Body<BallStatic2>("BallStatic2")).gameObject;
+        PlayerLoop.prefabs["Items/BallStatic3"] = () => Round(Body<BallStatic3>("BallStatic3")).gameObject;
         PlayerLoop.prefabs["Items/HotItem"] = () => Falling(Solid(Body<HotItem>("HotItem"))).gameObject;
         PlayerLoop.prefabs["Items/FreezeItem"] = Freeze;
         PlayerLoop.prefabs["Prefabs/drop"] = Drop;
@@ -206,9 +206,15 @@ public static class Scenes
         return item;
     }
 
+    static T Round<T>(T item) where T : Component
+    {
+        item.gameObject.AddComponent<CircleCollider2D>().radius = 0.25f;
+        return item;
+    }
+
     static T Falling<T>(T item) where T : Component
     {
-        if (item.GetComponent<Collider2D>() == null) item.gameObject.AddComponent<CircleCollider2D>();
+        if (item.GetComponent<Collider2D>() == null) Round(item);
         item.gameObject.AddComponent<Rigidbody2D>();
         return item;
     }

@@ -3,12 +3,13 @@ using System.Linq;
 using UnityEngine;
 using Five;
 using Hcg;
+using Water.Items;
 
 namespace Water
 {
     /// <summary>
-    /// Draws one line from the mouse while drawing is enabled, using no more than the level's ink; the finished line
-    /// starts the simulation. Also shows the level's hint path.
+    /// Draws one line from the mouse while drawing is enabled, using no more than the level's ink and never inside a
+    /// DisabledZone1; the finished line gets its collider and starts the simulation. Also shows the level's hint path.
     /// </summary>
     public class DrawController : SceneSingleton<DrawController>
     {
@@ -19,6 +20,7 @@ namespace Water
         }
 
         const float MinSegment = 0.05f;
+        const float ZoneStep = 0.01f;
 
         DrawMode drawMode = DrawMode.Enabled;
         readonly List<LineRenderer> lines = new List<LineRenderer>();
@@ -60,6 +62,10 @@ namespace Water
                 Vector2 point = Camera.main.ScreenToWorldPoint(Input.mousePosition);
                 if (currentLine == null)
                 {
+                    if (IsInZone(point))
+                    {
+                        return;
+                    }
                     currentLine = new GameObject("Line").AddComponent<LineRenderer>();
                     currentLine.transform.SetParent(transform);
                     currentLine.startColor = currentLine.endColor = Cosmetics.GetUsedPencil().inkColor;
@@ -68,6 +74,7 @@ namespace Water
                     return;
                 }
 
+                point = CutAtZones(point);
                 float length = Vector2.Distance(lastPoint, point);
                 float inkLeft = LevelController.Instance.Metadata.data.ink - inkUsed;
                 if (length < MinSegment || inkLeft <= 0f)
@@ -87,6 +94,8 @@ namespace Water
                 if (currentLine.positionCount > 1)
                 {
                     isDrawn = true;
+                    EdgeCollider2D edge = currentLine.gameObject.AddComponent<EdgeCollider2D>();
+                    edge.points = Enumerable.Range(0, currentLine.positionCount).Select(i => (Vector2)currentLine.GetPosition(i)).ToArray();
                     LevelController.Instance.StartSimulation();
                 }
                 else
@@ -96,6 +105,27 @@ namespace Water
                 }
                 currentLine = null;
             }
+        }
+
+        bool IsInZone(Vector2 point)
+        {
+            return LevelController.Instance.GetComponentsInChildren<DisabledZone1>().Any(zone => zone.boxCollider.OverlapPoint(point));
+        }
+
+        /// <summary>
+        /// The end of the segment from the last point towards the given one, cut where it enters a DisabledZone1.
+        /// </summary>
+        Vector2 CutAtZones(Vector2 point)
+        {
+            int steps = Mathf.CeilToInt(Vector2.Distance(lastPoint, point) / ZoneStep);
+            for (int i = 1; i <= steps; i++)
+            {
+                if (IsInZone(lastPoint + (point - lastPoint) * (i / (float)steps)))
+                {
+                    return lastPoint + (point - lastPoint) * ((i - 1) / (float)steps);
+                }
+            }
+            return point;
         }
 
         void AddPoint(Vector2 point)

@@ -194,7 +194,7 @@ public class AfterLevelTests : GameTest
     {
         Boot();
         SecurePrefs.SetBool(AppController.FreePrizeTutorialPrefsKey, true);
-        PlayLevel(300);
+        PlayLevel(2);
         Assert.Equal(2, AppController.Instance.GetLevelStars(1));
         Assert.True(Loaded("CompleteStars"));
 
@@ -209,7 +209,7 @@ public class AfterLevelTests : GameTest
     {
         Boot(remoteVars: RemoteVars(("ads/complete_stars", 2)));
         AppController.Instance.ChooseLevel(3);
-        PlayLevel(300);
+        PlayLevel(2);
         Assert.True(Loaded("PreviewAnswer"));
 
         Do("tap PreviewAnswerController.Watch", "wait 1");

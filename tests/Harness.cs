@@ -71,11 +71,21 @@ public abstract class GameTest : IDisposable
 
     protected string Log => log.ToString();
 
-    /// <summary>Plays the current main level: Play, a line of the given length in screen pixels, then the result.</summary>
-    protected void PlayLevel(int lineLength = 100, bool fromHome = true)
+    /// <summary>Plays the current main level: Play, a line along the level's hint (back and forth, the passes given),
+    /// then the result.</summary>
+    protected void PlayLevel(int passes = 1, bool fromHome = true)
     {
         if (fromHome) Do("tap MainController.Play", "wait 1");
-        Do("draw 300,1000 " + (300 + lineLength / 2) + ",1000 " + (300 + lineLength) + ",1000", "wait 8");
+        var hint = LevelController.Instance.Metadata.data.hint;
+        var line = Enumerable.Range(0, passes).SelectMany(pass => pass % 2 == 0 ? hint : Enumerable.Reverse(hint)).ToArray();
+        Do(DrawAlong(line), "wait 8");
+    }
+
+    /// <summary>The host's draw action through points of the world.</summary>
+    protected static string DrawAlong(params Vector2[] points)
+    {
+        float unit = 2f * Camera.main.orthographicSize / Screen.height;
+        return "draw " + string.Join(" ", points.Select(p => FormattableString.Invariant($"{Screen.width / 2 + p.x / unit:0},{Screen.height / 2 + p.y / unit:0}")));
     }
 
     public virtual void Dispose()

@@ -10,10 +10,10 @@ using Xunit;
 public class LevelTests : GameTest
 {
     [Fact]
-    public void ShortLineWinsThreeStarsSavesTheThumbnailAndNextLevelLoadsLevelTwo()
+    public void LineAlongTheHintFillsTheGlassWinsThreeStarsSavesTheThumbnailAndNextLevelLoadsLevelTwo()
     {
         Boot();
-        PlayLevel(100);
+        PlayLevel();
 
         var view = Find<MainFlowView>();
         Assert.True(view.panelResult.gameObject.activeSelf);
@@ -32,24 +32,27 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void LongLineGivesOneStar()
+    public void LineLongerThanTheInkStopsAtItsEndAndGivesOneStar()
     {
         Boot();
-        PlayLevel(900);
+        PlayLevel(4);
 
         Assert.Equal(1, SecurePrefs.GetInt("legacy_level_1"));
-        Assert.Equal(3f, DrawController.Instance.InkUsed, 3);
+        Assert.Equal(6f, DrawController.Instance.InkUsed, 3);
     }
 
     [Fact]
-    public void TimeOutLogsTheFailureAndRestartsTheLevelInAFreshScene()
+    public void LineLeadingTheWaterAwayLosesByTheTimeOutAndTheLevelRestartsInAFreshScene()
     {
-        Boot(remoteVars: RemoteVars(("game/sim_max_duration", 0.5)));
+        Boot();
         Do("tap MainController.Play", "wait 1");
         var first = GameController.Instance;
 
-        Do("draw 300,1000 400,1000", "wait 1.5");
+        Do(DrawAlong(new Vector2(-0.8f, 1.2f), new Vector2(-2.6f, 0.6f)), "wait 4.5");
+        Assert.Equal(0, Find<Glass>().Drops);
+        Assert.DoesNotContain("player.failLevel", Log);
 
+        Do("wait 1");
         Assert.Contains("player.failLevel", Log);
         Assert.True(first == null);
         Assert.Equal(1, GameController.Instance.CurrentLevel);
@@ -129,33 +132,48 @@ public class LevelTests : GameTest
         Do("tap MainController.Play", "wait 1");
 
         var conveyor = Find<ConveyorStatic>();
-        Assert.Equal(2f, conveyor.spriteRenderer.size.x, 3);
+        Assert.Equal(2.2f, conveyor.spriteRenderer.size.x, 3);
         Assert.Equal(0.4f - 0.165f, conveyor.boxCollider.size.y, 3);
-        Assert.Equal(0.51f, conveyor.effector.speed, 3);
-        Do("wait 1");
+        Assert.Equal(1.5f, conveyor.effector.speed, 3);
+        Do(DrawAlong(LevelController.Instance.Metadata.data.hint), "wait 1.5");
         Assert.True(conveyor.beltMeshRenderer.material.mainTextureOffset.x > 0f);
+        Assert.Contains(PlayerLoop.All<Rigidbody2D>(), drop => drop.gameObject.activeInHierarchy && Mathf.Abs(drop.velocity.x - 1.5f) < 1e-3f);
 
         Do("tap MainFlowView.Home", "wait 1");
         AppController.Instance.ChooseLevel(2);
         Do("tap MainController.Play", "wait 1");
         var board = Find<Board>();
-        Assert.Equal(new Vector2(1.5f, 0.25f), (Vector2)board.boxCollider.size, new Vector2Comparer());
+        Assert.Equal(new Vector2(2.4f, 0.25f), (Vector2)board.boxCollider.size, new Vector2Comparer());
     }
 
     [Fact]
-    public void IceFreezesADropIntoAnIcePiece()
+    public void IceOfLevelFiveFreezesTheDropsThatFallOnIt()
     {
         Boot();
-        Do("tap MainController.Play", "wait 1");
-        LevelController.Instance.Deserialize("{\"items\": [{\"type\": \"FreezeItem\", \"position\": {\"x\": 0, \"y\": 1}, \"data\": \"{\\\"size\\\":{\\\"x\\\":1,\\\"y\\\":0.3}}\"}]}");
-        Do("draw 300,1000 400,1000", "wait 1");
+        AppController.Instance.ChooseLevel(5);
+        Do("tap MainController.Play", "wait 1", "draw 300,1000 400,1000", "wait 3");
 
-        Assert.True(FreezeItem.IceContainer.childCount > 0);
+        Assert.Equal(10, FreezeItem.IceContainer.childCount);
         var ice = FreezeItem.IceContainer.GetChild(0);
         Assert.Equal("ice", ice.name);
-        Assert.Equal(0f, ice.position.x, 3);
+        Assert.Equal(-1.2f + 0.15f + 0.1f, ice.position.y, 3);
         Assert.Equal(0, LevelController.Instance.GetComponentsInChildren<Glass>()[0].Drops);
         Assert.Contains("[Sound] audioClips", Log);
+    }
+
+    [Fact]
+    public void LineDrawnIntoTheDisabledZoneIsCutAtItsEdge()
+    {
+        Boot();
+        AppController.Instance.ChooseLevel(4);
+        Do("tap MainController.Play", "wait 1");
+        Do(DrawAlong(new Vector2(-2.2f, 2f), new Vector2(1f, 0.5f)));
+
+        var line = DrawController.Instance.GetComponentInChildren<EdgeCollider2D>().points;
+        Assert.Equal(2, line.Length);
+        Assert.Equal(-0.2f, line[1].x, 1);
+        Assert.False(Find<DisabledZone1>().boxCollider.OverlapPoint(line[1]));
+        Assert.True(LevelController.Instance.IsSimulated);
     }
 
     [Fact]
@@ -165,9 +183,9 @@ public class LevelTests : GameTest
         Do("tap MainController.Play", "wait 1", "tap MainFlowView.ShowHint");
 
         var hint = Find<Hint>();
-        Assert.Equal(3, hint.lineRenderer.positionCount);
-        Assert.Equal(new Vector2(0f, 0.75f), hint.boxCollider.offset, new Vector2Comparer());
-        Assert.Equal(new Vector2(2.5f, 1.6f), hint.boxCollider.size, new Vector2Comparer());
+        Assert.Equal(2, hint.lineRenderer.positionCount);
+        Assert.Equal(new Vector2(-1.15f, 0.6f), hint.boxCollider.offset, new Vector2Comparer());
+        Assert.Equal(new Vector2(2.4f, 1.3f), hint.boxCollider.size, new Vector2Comparer());
 
         hint.SetData(new[] { new Vector2(0f, 0f) });
         Assert.Equal(new Vector2(0.1f, 0.1f), hint.boxCollider.size, new Vector2Comparer());

@@ -211,6 +211,8 @@ namespace UnityEngine
             }
         }
 
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+
         static float Divide(float a, float b) => b == 0 ? 0 : a / b;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);

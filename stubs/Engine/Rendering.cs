@@ -169,6 +169,7 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 value) => positions[index] = value;
+        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class Canvas : Behaviour { }
