@@ -116,8 +116,9 @@ public static class Program
     }
 
     /// <summary>
-    /// What a button does: a public method of the component on an active object, or of the one so named. Its argument
-    /// is a value, screen point "x,y" for a pointer event, or the name of an object for a component.
+    /// What a button does: a public method of the game's own component (not a stand-in's) on an active object, or of the
+    /// one so named. Its argument is a value, screen point "x,y" for a pointer event, or the name of an object for a
+    /// component.
     /// </summary>
     static void Tap(string target, string argument)
     {
@@ -133,8 +134,8 @@ public static class Program
         }
 
         var component = PlayerLoop.All<Component>().FirstOrDefault(c => c.gameObject.activeInHierarchy && Named(c.GetType(), typeName) &&
-            (objectName == null || c.gameObject.name == objectName));
-        if (component == null) throw new InvalidOperationException("no active " + target.Substring(0, dot) + " to tap");
+            (objectName == null || c.gameObject.name == objectName) && c.GetType().Assembly == typeof(AppController).Assembly);
+        if (component == null) throw new InvalidOperationException("no active game component " + target.Substring(0, dot) + " to tap");
         if (!Hcg.HcgController.Instance.IsInputEnabled || MNPopup.open.Count > 0)
         {
             Console.WriteLine(MNPopup.open.Count > 0 ? "?? a popup is open: press one of its buttons" : "?? input is disabled: the tap does nothing");
@@ -209,6 +210,7 @@ public static class Program
         Console.WriteLine("scenes: " + string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name)));
         Console.WriteLine("level " + app.CurrentLevel + " | coins " + app.Coins + " | hints " + app.Hints + " | stars " + app.CurrentStars +
             " | water " + Cosmetics.GetUsedWater().id + " | glass " + Cosmetics.GetUsedGlass().id + " | pencil " + Cosmetics.GetUsedPencil().id);
+        if (PanelFade.Instance != null) Console.WriteLine("  fade: " + (PanelFade.Instance.canvasGroup.alpha > 0f ? "shown" : "clear"));
         if (WaterCamera.Instance != null) Console.WriteLine("  water colour: " + WaterCamera.Instance.waterMaterial.color);
         foreach (var glass in PlayerLoop.All<Water.Items.Glass>())
             Console.WriteLine("  glass: " + glass.Drops + " of " + glass.data.water + " drops");

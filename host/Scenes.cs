@@ -30,7 +30,7 @@ public static class Scenes
         PlayerLoop.scenes["Cosmetic"] = Cosmetic;
         PlayerLoop.scenes["CosmeticPromo"] = () => Add<CosmeticPromoController>("CosmeticPromo");
         PlayerLoop.scenes["NotEnoughCoins"] = () => Add<NotEnoughCoinsController>("NotEnoughCoins");
-        PlayerLoop.scenes["Settings"] = Settings;
+        PlayerLoop.scenes["Settings"] = () => Add<SettingsController>("Settings");
         PlayerLoop.scenes["Levels"] = () => new GameObject("Levels");
         PlayerLoop.scenes["TutorialStars"] = () => Add<TutorialController>("TutorialStars");
         PlayerLoop.scenes["TutorialChallenges"] = () => Fill(Add<TutorialController>("TutorialChallenges").gameObject.AddComponent<TutorialChallengesController>());
@@ -174,14 +174,6 @@ public static class Scenes
         var cosmetic = new GameObject("Cosmetic").AddComponent<CosmeticController>();
         cosmetic.itemPrefab = Resources.Load<CosmeticWaterItem>("Prefabs/CosmeticWaterItem");
         Fill(cosmetic);
-    }
-
-    static void Settings()
-    {
-        Add<TutorialController>("Settings");
-        var sound = Add<ToggleSetting>("ToggleSound");
-        sound.SetState(!Hcg.HcgController.Instance.IsSFXMuted, false);
-        sound.onToggleChanged.AddListener(on => SecurePrefs.SetBool("sfx_muted", !on));
     }
 
     static GameObject WaterTile()

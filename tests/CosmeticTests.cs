@@ -110,8 +110,9 @@ public class CosmeticTests : GameTest
     {
         Boot();
         Do("tap AppController.OpenSettings", "wait 1");
-        var toggle = Find<ToggleSetting>();
+        var toggle = Find<SettingsController>().toggleSound;
         Assert.True(toggle.knobOn.gameObject.activeSelf);
+        Assert.Equal(0f, PanelFade.Instance.canvasGroup.alpha);
 
         Do("tap ToggleSetting.OnClick");
         Assert.False(toggle.knobOn.gameObject.activeSelf);
@@ -119,5 +120,13 @@ public class CosmeticTests : GameTest
         Assert.True(HcgController.Instance.IsSFXMuted);
         Do("tap AppController.OnButtonExClicked knobOff");
         Assert.DoesNotContain("[Sound] soundClick", Log);
+
+        Do("key Escape");
+        Assert.False(Loaded("Settings"));
+        Assert.Equal(0f, PanelFade.Instance.canvasGroup.alpha);
+        Do("quit");
+        Boot(data);
+        Do("tap AppController.OpenSettings", "wait 1");
+        Assert.True(Find<SettingsController>().toggleSound.knobOff.gameObject.activeSelf);
     }
 }

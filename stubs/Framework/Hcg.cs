@@ -56,6 +56,7 @@ namespace Hcg
 
         public void DisableInput() => inputEnabled = false;
         public void EnableInput() => inputEnabled = true;
+        public void SetSFXMuted(bool muted) => SecurePrefs.SetBool("sfx_muted", muted);
 
         public void SaveProgress()
         {

@@ -1,0 +1,43 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Water
+{
+    /// <summary>
+    /// The Settings screen: the sound toggle shows the framework's setting and mutes or unmutes the sounds. The back
+    /// button and Escape close it.
+    /// </summary>
+    public class SettingsController : MonoBehaviour
+    {
+        public ToggleSetting toggleSound;
+
+        void Start()
+        {
+            PanelFade.Hide();
+            toggleSound.SetState(!Five.Singleton<Hcg.HcgController>.Instance.IsSFXMuted, false);
+            toggleSound.onToggleChanged.AddListener(OnSoundToggled);
+        }
+
+        void OnSoundToggled(bool isOn)
+        {
+            Five.Singleton<Hcg.HcgController>.Instance.SetSFXMuted(!isOn);
+        }
+
+        void Update()
+        {
+            if (Input.GetKeyUp(KeyCode.Escape))
+            {
+                Back();
+            }
+        }
+
+        public void Back()
+        {
+            PanelFade.Show(() =>
+            {
+                PanelFade.Hide();
+                SceneManager.UnloadSceneAsync("Settings");
+            });
+        }
+    }
+}
