@@ -215,9 +215,14 @@ public static class Program
         var tiles = PlayerLoop.All<CosmeticWaterItem>().Where(t => t.gameObject.activeInHierarchy).ToArray();
         if (tiles.Length > 0)
             Console.WriteLine("  tiles: " + string.Join(", ", tiles.Select(t => t.id + " " + (t.panelEquipped.activeSelf ? "equipped" : t.panelUnlocked.activeSelf ? "unlocked" : "locked " + t.textPrice.text))));
+        var levels = PlayerLoop.All<LevelItem>().Where(l => l.gameObject.activeInHierarchy).ToArray();
+        if (levels.Length > 0)
+            Console.WriteLine("  levels: " + string.Join(", ", levels.Select(l => l.levelText.text + " " + l.stars.Count(s => s.activeSelf) + " stars" +
+                (l.panelLocked.activeSelf ? " locked" : " open") + (l.starsNeededText.gameObject.activeSelf ? " (needs " + l.starsNeededText.text + " stars)" : ""))));
         foreach (var text in PlayerLoop.All<TextMeshProUGUI>())
         {
-            if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text) && text.GetComponentInParent<CosmeticWaterItem>() == null)
+            if (text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text) && text.GetComponentInParent<CosmeticWaterItem>() == null &&
+                text.GetComponentInParent<LevelItem>() == null)
                 Console.WriteLine("  " + text.gameObject.scene.name + " " + text.name + ": " + text.text);
         }
         var view = PlayerLoop.All<Water.Flows.Views.MainFlowView>().FirstOrDefault();

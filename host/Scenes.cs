@@ -31,7 +31,7 @@ public static class Scenes
         PlayerLoop.scenes["CosmeticPromo"] = () => Add<CosmeticPromoController>("CosmeticPromo");
         PlayerLoop.scenes["NotEnoughCoins"] = () => Add<NotEnoughCoinsController>("NotEnoughCoins");
         PlayerLoop.scenes["Settings"] = Settings;
-        PlayerLoop.scenes["Levels"] = () => new GameObject("Levels");
+        PlayerLoop.scenes["Levels"] = Levels;
         PlayerLoop.scenes["TutorialStars"] = () => Add<TutorialController>("TutorialStars");
         PlayerLoop.scenes["TutorialChallenges"] = () => Fill(Add<TutorialController>("TutorialChallenges").gameObject.AddComponent<TutorialChallengesController>());
         PlayerLoop.scenes["CompleteStars"] = () => Add<CompleteStarsController>("CompleteStars");
@@ -57,6 +57,7 @@ public static class Scenes
         PlayerLoop.prefabs["Prefabs/ice"] = () => new GameObject("ice", typeof(SpriteRenderer));
         PlayerLoop.prefabs["Prefabs/hint"] = HintPath;
         PlayerLoop.prefabs["Prefabs/CosmeticWaterItem"] = WaterTile;
+        PlayerLoop.prefabs["Prefabs/LevelItem"] = () => Add<LevelItem>("LevelItem").gameObject;
     }
 
     static void MainScene()
@@ -174,6 +175,16 @@ public static class Scenes
         var cosmetic = new GameObject("Cosmetic").AddComponent<CosmeticController>();
         cosmetic.itemPrefab = Resources.Load<CosmeticWaterItem>("Prefabs/CosmeticWaterItem");
         Fill(cosmetic);
+    }
+
+    static void Levels()
+    {
+        var levels = new GameObject("Levels").AddComponent<LevelsController>();
+        levels.itemPrefab = Resources.Load<LevelItem>("Prefabs/LevelItem");
+        Fill(levels);
+        var back = new GameObject("buttonBack", typeof(Button)).GetComponent<Button>();
+        back.transform.SetParent(levels.transform, false);
+        back.onClick.AddListener(levels.Back);
     }
 
     static void Settings()

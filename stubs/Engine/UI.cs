@@ -16,6 +16,11 @@ namespace UnityEngine.UI
         public Sprite sprite;
     }
 
+    public class RawImage : Graphic
+    {
+        public Texture texture;
+    }
+
     [RequireComponent(typeof(Image))]
     public class Button : Behaviour
     {
