@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Hcg;
 
 namespace Water
 {
@@ -14,13 +15,13 @@ namespace Water
         void Start()
         {
             PanelFade.Hide();
-            toggleSound.SetState(!Five.Singleton<Hcg.HcgController>.Instance.IsSFXMuted, false);
+            toggleSound.SetState(!HcgController.Instance.IsSFXMuted, false);
             toggleSound.onToggleChanged.AddListener(OnSoundToggled);
         }
 
         void OnSoundToggled(bool isOn)
         {
-            Five.Singleton<Hcg.HcgController>.Instance.SetSFXMuted(!isOn);
+            HcgController.Instance.SetSFXMuted(!isOn);
         }
 
         void Update()
