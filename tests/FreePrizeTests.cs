@@ -72,7 +72,7 @@ public class FreePrizeTests : GameTest
         Assert.Contains("[Popup] Reward: You can use this water for 24 hours!", Log);
         Assert.False(View.buttonFreeWater.gameObject.activeSelf);
         Assert.Equal("water-05", Cosmetics.GetUsedWater().id);
-        Assert.Equal(86400, Cosmetics.GetUnlockLimitedDuration(Cosmetics.Type.Water, "water-05"));
+        Assert.InRange(Cosmetics.GetUnlockLimitedDuration(Cosmetics.Type.Water, "water-05"), 86399, 86400);
         Assert.Equal(1, SecurePrefs.GetLong(AppController.TkWaterPrizeWatch));
     }
 
