@@ -214,6 +214,10 @@ public static class Program
         if (WaterCamera.Instance != null) Console.WriteLine("  water colour: " + WaterCamera.Instance.waterMaterial.color);
         foreach (var glass in PlayerLoop.All<Water.Items.Glass>())
             Console.WriteLine("  glass: " + glass.Drops + " of " + glass.data.water + " drops");
+        foreach (var line in PlayerLoop.All<EdgeCollider2D>().Where(l => l.gameObject.activeInHierarchy))
+            Console.WriteLine("  line: " + string.Join(" ", line.points));
+        int ice = PlayerLoop.All<Transform>().Count(t => t.gameObject.activeInHierarchy && t.name == "ice");
+        if (ice > 0) Console.WriteLine("  ice pieces: " + ice);
         var tiles = PlayerLoop.All<CosmeticWaterItem>().Where(t => t.gameObject.activeInHierarchy).ToArray();
         if (tiles.Length > 0)
             Console.WriteLine("  tiles: " + string.Join(", ", tiles.Select(t => t.id + " " + (t.panelEquipped.activeSelf ? "equipped" : t.panelUnlocked.activeSelf ? "unlocked" : "locked " + t.textPrice.text))));
