@@ -60,9 +60,10 @@ namespace Water
             if (Input.GetMouseButton(0))
             {
                 Vector2 point = Camera.main.ScreenToWorldPoint(Input.mousePosition);
+                DisabledZone1[] zones = LevelController.Instance.GetComponentsInChildren<DisabledZone1>();
                 if (currentLine == null)
                 {
-                    if (IsInZone(point))
+                    if (IsInZone(zones, point))
                     {
                         return;
                     }
@@ -74,7 +75,7 @@ namespace Water
                     return;
                 }
 
-                point = CutAtZones(point);
+                point = CutAtZones(zones, point);
                 float length = Vector2.Distance(lastPoint, point);
                 float inkLeft = LevelController.Instance.Metadata.data.ink - inkUsed;
                 if (length < MinSegment || inkLeft <= 0f)
@@ -107,20 +108,20 @@ namespace Water
             }
         }
 
-        bool IsInZone(Vector2 point)
+        static bool IsInZone(DisabledZone1[] zones, Vector2 point)
         {
-            return LevelController.Instance.GetComponentsInChildren<DisabledZone1>().Any(zone => zone.boxCollider.OverlapPoint(point));
+            return zones.Any(zone => zone.boxCollider.OverlapPoint(point));
         }
 
         /// <summary>
         /// The end of the segment from the last point towards the given one, cut where it enters a DisabledZone1.
         /// </summary>
-        Vector2 CutAtZones(Vector2 point)
+        Vector2 CutAtZones(DisabledZone1[] zones, Vector2 point)
         {
             int steps = Mathf.CeilToInt(Vector2.Distance(lastPoint, point) / ZoneStep);
             for (int i = 1; i <= steps; i++)
             {
-                if (IsInZone(lastPoint + (point - lastPoint) * (i / (float)steps)))
+                if (IsInZone(zones, lastPoint + (point - lastPoint) * (i / (float)steps)))
                 {
                     return lastPoint + (point - lastPoint) * ((i - 1) / (float)steps);
                 }
