@@ -606,7 +606,7 @@ namespace Water
             // is in flight.
             subscriptionInfoState = SubscriptionInfoState.Update;
 
-            var www = new WWW(IAPSubscriptionServerURL);
+            using var www = new WWW(IAPSubscriptionServerURL);
 
             float time = 0f;
             bool timeout = false;
@@ -1866,6 +1866,9 @@ namespace Water
                     catch (System.Exception e)
                     {
                         Debug.LogError("Error parsing save file: " + e.Message);
+                        MNPopup error = new MNPopup(Localization.GetText("error"), Localization.GetText("unknown_error"));
+                        error.AddAction(Localization.GetText("ok"), () => { });
+                        error.Show();
                     }
                 });
                 popup.Show();

@@ -14,13 +14,15 @@ namespace Water
         /// </summary>
         public void SetData(Vector2[] points)
         {
-            // A default Bounds is centered on the origin, so the origin always lies inside the box
-            // even when the points do not.
             Bounds bounds = new Bounds();
             Vector3[] positions = new Vector3[points.Length];
             for (int i = 0; i < positions.Length; i++)
             {
                 positions[i] = points[i].ToVector3();
+                if (i == 0)
+                {
+                    bounds.center = positions[i];
+                }
                 bounds.Encapsulate(positions[i]);
             }
 

@@ -73,6 +73,10 @@ namespace Water
             {
                 Capture((tex) =>
                 {
+                    if (temp != null)
+                    {
+                        Destroy(temp);
+                    }
                     temp = tex;
                 });
             }

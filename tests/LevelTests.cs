@@ -177,15 +177,15 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void HintBoxHoldsThePathAndTheOrigin()
+    public void HintBoxHoldsThePathAlone()
     {
         Boot();
         Do("tap MainController.Play", "wait 1", "tap MainFlowView.ShowHint");
 
         var hint = Find<Hint>();
         Assert.Equal(2, hint.lineRenderer.positionCount);
-        Assert.Equal(new Vector2(-1.15f, 0.6f), hint.boxCollider.offset, new Vector2Comparer());
-        Assert.Equal(new Vector2(2.4f, 1.3f), hint.boxCollider.size, new Vector2Comparer());
+        Assert.Equal(new Vector2(-1.4f, 0.9f), hint.boxCollider.offset, new Vector2Comparer());
+        Assert.Equal(new Vector2(1.9f, 0.7f), hint.boxCollider.size, new Vector2Comparer());
 
         hint.SetData(new[] { new Vector2(0f, 0f) });
         Assert.Equal(new Vector2(0.1f, 0.1f), hint.boxCollider.size, new Vector2Comparer());

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine
@@ -228,16 +229,17 @@ namespace UnityEngine
     /// As in Unity, it is not done in the frame that made it; a later frame that asks an unfinished request waits up
     /// to one frame of real time for it.
     /// </summary>
-    public class WWW
+    public class WWW : IDisposable
     {
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         readonly Task<(string text, string error)> request;
+        readonly CancellationTokenSource cancel = new CancellationTokenSource();
         readonly int frame = Time.frameCount;
 
         public WWW(string url)
         {
             Debug.Log("[WWW] GET " + url);
-            request = Get(Map(url));
+            request = Get(Map(url), cancel.Token);
         }
 
         public bool isDone
@@ -253,6 +255,9 @@ namespace UnityEngine
         public string text => isDone ? request.Result.text : null;
         public string error => isDone ? request.Result.error : null;
 
+        /// <summary>Aborts the request if it is still running.</summary>
+        public void Dispose() => cancel.Cancel();
+
         static string Map(string url)
         {
             var uri = new Uri(url);
@@ -265,12 +270,12 @@ namespace UnityEngine
             return url;
         }
 
-        static async Task<(string, string)> Get(string url)
+        static async Task<(string, string)> Get(string url, CancellationToken token)
         {
             try
             {
-                using var response = await client.GetAsync(url).ConfigureAwait(false);
-                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using var response = await client.GetAsync(url, token).ConfigureAwait(false);
+                string body = await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
                 return response.IsSuccessStatusCode ? (body, null) : (body, (int)response.StatusCode + " " + response.ReasonPhrase);
             }
             catch (Exception e)

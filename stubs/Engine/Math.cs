@@ -147,7 +147,11 @@ namespace UnityEngine
         Vector3 min;
         Vector3 max;
 
-        public Vector3 center => (min + max) * 0.5f;
+        public Vector3 center
+        {
+            get => (min + max) * 0.5f;
+            set { Vector3 half = size * 0.5f; min = value - half; max = value + half; }
+        }
         public Vector3 size => max - min;
 
         public void Encapsulate(Vector3 point)
