@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Hcg;
@@ -12,6 +13,8 @@ namespace Water
     {
         public LevelItem itemPrefab;
         public RectTransform content;
+
+        List<Texture> customPreviews = new List<Texture>();
 
         void Start()
         {
@@ -33,8 +36,21 @@ namespace Water
                 item.starsNeededText.text = app.GetStarsNeededInChapter(chapter).ToString();
                 item.starsNeededText.gameObject.SetActive(!app.IsChapterUnlocked(chapter) && level % AppController.LevelsPerChapter == 1);
                 item.preview.texture = app.GetLevelPreview(level);
+                if (app.HasCustomLevelPreview(level))
+                {
+                    customPreviews.Add(item.preview.texture);
+                }
                 long chosen = level;
                 item.onClick.AddListener(() => Choose(chosen));
+            }
+        }
+
+        void OnDestroy()
+        {
+            // Previews read from saved thumbnails are new textures; the built-in ones are shared assets.
+            foreach (Texture texture in customPreviews)
+            {
+                Destroy(texture);
             }
         }
 

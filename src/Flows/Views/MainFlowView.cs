@@ -296,6 +296,7 @@ namespace Water.Flows.Views {
 				if (!string.IsNullOrEmpty(SceneSingleton<LevelController>.Instance.ThumbnailPrefix)) {
 					ThumbnailCapturer.Instance.Capture((Texture2D texture) => {
 						Singleton<AppController>.Instance.SaveLevelPreview(currentLevel, texture, SceneSingleton<LevelController>.Instance.ThumbnailPrefix);
+						Destroy(texture);
 						isCaptureDone = true;
 					});
 				} else {
