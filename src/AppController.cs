@@ -362,9 +362,8 @@ namespace Water
             }
             else if (CurrentSubscriptionInfoState == SubscriptionInfoState.Error)
             {
-                // Ticks are 100 ns, so 600,000,000 ticks is 60 seconds between retries while the
-                // last fetch failed.
-                if (System.DateTime.UtcNow.Ticks - updateSubscriptionLastRetried > 600000000L) // 1 minute
+                // A minute between retries while the last fetch failed.
+                if (System.DateTime.UtcNow.Ticks - updateSubscriptionLastRetried > System.TimeSpan.TicksPerMinute)
                 {
                     UpdateSubscription(true);
                     // The retry time is stamped after the call. If a fetch is already running,
@@ -781,14 +780,14 @@ namespace Water
         }
 
         /// <summary>
-        /// Hints are redeemed the same way as coins; the local name "coins" holds the hint amount.
+        /// Hints are redeemed the same way as coins.
         /// </summary>
         public int RedeemSubscriptionRewardHints()
         {
-            int coins = GetUnredeemedSubscriptionRewardHints();
-            AddHints(coins, "subscription");
+            int hints = GetUnredeemedSubscriptionRewardHints();
+            AddHints(hints, "subscription");
             SecurePrefs.DeleteKey(SubscriptionRewardHintsPrefsKey);
-            return coins;
+            return hints;
         }
 
         void OnReceiptValidated(string id)
@@ -845,8 +844,8 @@ namespace Water
             {
                 if (!SecurePrefs.GetBool(IAPBundleStarterBought))
                 {
-                    coins = (1000);
-                    int hints = (5);
+                    coins = 1000;
+                    int hints = 5;
                     AddCoins(coins, "iap");
                     AddHints(hints, "iap");
 
@@ -880,8 +879,8 @@ namespace Water
             {
                 if (!SecurePrefs.GetBool(IAPBundleSuperBought))
                 {
-                    coins = (12500);
-                    int hints = (15);
+                    coins = 12500;
+                    int hints = 15;
                     AddCoins(coins, "iap");
                     AddHints(hints, "iap");
 
@@ -950,7 +949,7 @@ namespace Water
             {
                 if (!SecurePrefs.GetBool(IAPBundleSnowBought))
                 {
-                    coins = (1000);
+                    coins = 1000;
                     AddCoins(coins, "iap");
 
                     Cosmetics.UnlockItem(Cosmetics.Type.Glass, "glass-bear01");
@@ -1036,9 +1035,8 @@ namespace Water
                 return false;
             }
 
-            // The literal 10 here matches LevelsPerChapter; level % 10 == 1 marks levels 1, 11, 21
-            // and so on.
-            if (level % 10 == 1)
+            // A chapter's first level (1, 11, 21 and so on) is always open.
+            if (level % LevelsPerChapter == 1)
             {
                 return true;
             }
@@ -1196,7 +1194,7 @@ namespace Water
         {
             // The chapter is found by rounding up: level 10 gives chapter 1, level 11 gives 2, and
             // level 0 gives 0.
-            return Mathf.CeilToInt(level / 10f);
+            return Mathf.CeilToInt(level / (float)LevelsPerChapter);
         }
 
         public void CompleteLevel(long level, int stars, float totalActivePlaytime)
@@ -1211,7 +1209,7 @@ namespace Water
             int prevStars = GetLevelStars(levelClass, level);
             if (stars > prevStars)
             {
-                if ((levelClass == "main"))
+                if (levelClass == "main")
                 {
                     // Only the main class feeds the global "star" total used for chapter unlocks.
                     SecurePrefs.AddLong("star", Mathf.Max(0, stars - prevStars));
@@ -1558,10 +1556,10 @@ namespace Water
         {
             get
             {
-                // Server field r is read as seconds (×10,000,000 ticks) and reduced by the time
-                // since the last successful fetch. For example, r = 3600 with 600 s elapsed gives
-                // 3000 s; the result goes negative once the redeem moment has passed.
-                return new System.TimeSpan(subscriptionInfoData.r * 10000000L - (System.DateTime.UtcNow.Ticks - updateSubscriptionLastUpdated));
+                // Server field r is read as seconds and reduced by the time since the last
+                // successful fetch. For example, r = 3600 with 600 s elapsed gives 3000 s; the
+                // result goes negative once the redeem moment has passed.
+                return new System.TimeSpan(subscriptionInfoData.r * System.TimeSpan.TicksPerSecond - (System.DateTime.UtcNow.Ticks - updateSubscriptionLastUpdated));
             }
         }
 
@@ -1961,17 +1959,17 @@ namespace Water
                 s = RenewFreePrizeCycle();
             }
 
-            string[] assS = s.Split(',');
-            List<FreePrizeType> freePrizeCycle = new List<FreePrizeType>(assS.Length);
-            for (int i = 0; i < assS.Length; ++i)
+            string[] entries = s.Split(',');
+            List<FreePrizeType> freePrizeCycle = new List<FreePrizeType>(entries.Length);
+            for (int i = 0; i < entries.Length; ++i)
             {
-                int ass = 0;
+                int entry = 0;
                 // Unparseable entries become 0, which is Gacha.
-                if (!int.TryParse(assS[i], out ass))
+                if (!int.TryParse(entries[i], out entry))
                 {
-                    ass = 0;
+                    entry = 0;
                 }
-                freePrizeCycle.Add((FreePrizeType)ass);
+                freePrizeCycle.Add((FreePrizeType)entry);
             }
 
             int cycle = SecurePrefs.GetInt(FreePrizeCycleIndexPrefsKey);
