@@ -138,11 +138,11 @@ namespace Water
                     }
                 });
 
-            int totalPrices = 7;
-            float degreePerPrices = 360.0f / totalPrices;
+            int totalPrizes = 7;
+            float degreePerPrize = 360.0f / totalPrizes;
             // Seven slots of 360/7 ≈ 51.43 degrees. Example: start 100 plus rotation 200 gives
             // 300, floor(300/51.43)=5, so the index is 7-5-1=1.
-            int prizeIndex = totalPrices - Mathf.FloorToInt((startRotation + rotation) % 360 / degreePerPrices) - 1;
+            int prizeIndex = totalPrizes - Mathf.FloorToInt((startRotation + rotation) % 360 / degreePerPrize) - 1;
 
             if (isTutorialGacha)
             {

@@ -739,10 +739,10 @@ namespace Water.Flows.Views {
 
 		public void FreeCosmetic() {
 			SecurePrefs.AddLong("tracker_" + Cosmetics.TypeToString(freePrizeType) + "_prize_push", 1);
-			Singleton<AppController>.Instance.ShowRewardedAd(adsuccess9, "free_prize");
+			Singleton<AppController>.Instance.ShowRewardedAd(RewardFreeCosmetic, "free_prize");
 		}
 
-		public void adsuccess9() {
+		public void RewardFreeCosmetic() {
 			MNPopup popup = null;
 			int duration = Mathf.Max(1, RemoteVars.Get<int>("ads", "free_prize_duration"));
 			int hours = duration / 3600;
