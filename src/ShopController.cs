@@ -195,7 +195,7 @@ namespace Water
             {
                 // The UI is refreshed on every result, including failure or cancel, so prices and
                 // markers always reflect the store's current state.
-                UpdateSubcriptionUI();
+                UpdateSubscriptionUI();
                 if (result == Five.IAPManager.PurchaseResult.Success)
                 {
                     var popup = new MNPopup(Five.Localization.GetText("vip"), Five.Localization.GetText("thank_you_iap"));
@@ -220,16 +220,15 @@ namespace Water
             Subscribe(AppController.IapId("subscription.happy.yearly"));
         }
 
-        void UpdateSubcriptionUI()
+        void UpdateSubscriptionUI()
         {
             // prices
             vipWeekly.MarkUnsubscribed(Five.IAPManager.Instance.GetProductCompletePrice(AppController.IapId("subscription.happy.weekly")));
             vipMonthly.MarkUnsubscribed(Five.IAPManager.Instance.GetProductCompletePrice(AppController.IapId("subscription.happy.monthly")));
             vipYearly.MarkUnsubscribed(Five.IAPManager.Instance.GetProductCompletePrice(AppController.IapId("subscription.happy.yearly")));
 
-            // 864000000000 ticks is one day, so integer division rounds down; 36 hours shows "1
-            // Days".
-            var duration = Five.Singleton<AppController>.Instance.SubscriptionRemainingTime.Ticks / 864000000000 + " Days";
+            // Integer division rounds down to whole days; 36 hours shows "1 Days".
+            var duration = Five.Singleton<AppController>.Instance.SubscriptionRemainingTime.Ticks / System.TimeSpan.TicksPerDay + " Days";
 
             // All plans are first marked unsubscribed, then at most the matching one is flipped,
             // so only the active plan shows a timer.
@@ -249,7 +248,7 @@ namespace Water
             if (index == 2)
             {
                 Five.Singleton<AppController>.Instance.UpdateSubscription(false);
-                UpdateSubcriptionUI();
+                UpdateSubscriptionUI();
             }
         }
 

@@ -70,7 +70,7 @@ namespace Water
             // loading label takes its place.
             if (Five.IAPManager.Instance.IsInitialized)
             {
-                var days = Five.Singleton<AppController>.Instance.SubscriptionRemainingTime.Ticks / 864000000000;
+                var days = Five.Singleton<AppController>.Instance.SubscriptionRemainingTime.Ticks / System.TimeSpan.TicksPerDay;
                 renewalText.text = Five.Localization.GetText("vip_renewal", new Dictionary<string, string> { { "0", days.ToString() } }).ToUpper();
             }
             else
@@ -127,9 +127,9 @@ namespace Water
             if (redeemableCoins == 0 || redeemableHints == 0)
             {
                 var text = new System.Text.StringBuilder();
-                // 10000000 ticks is one second; the value is clamped to 0 so an overdue redeem
-                // shows 00:00:00 instead of a negative time.
-                var t = System.Convert.ToInt64(Mathf.Max(0, Five.Singleton<AppController>.Instance.SubscriptionNextRedeemDuration.Ticks / 10000000));
+                // Whole seconds, clamped to 0 so an overdue redeem shows 00:00:00 instead of a
+                // negative time.
+                var t = System.Convert.ToInt64(Mathf.Max(0, Five.Singleton<AppController>.Instance.SubscriptionNextRedeemDuration.Ticks / System.TimeSpan.TicksPerSecond));
                 var hours = t / 3600;
                 var minutes = (t % 3600) / 60;
                 var seconds = t % 60;
