@@ -29,10 +29,8 @@ namespace Water
             lineRenderer.positionCount = positions.Length;
             lineRenderer.SetPositions(positions);
             boxCollider.offset = bounds.center;
-            {
-                boxCollider.size = new Vector2(Mathf.Max(0.1f, bounds.size.x + 0.1f), 
-                    Mathf.Max(0.1f, bounds.size.y + 0.1f));
-            }
+            boxCollider.size = new Vector2(Mathf.Max(0.1f, bounds.size.x + 0.1f),
+                Mathf.Max(0.1f, bounds.size.y + 0.1f));
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Water
     public class ThumbnailCapturer : MonoBehaviour
     {
         static ThumbnailCapturer instance;
-        public Texture2D temp;
+        public Texture2D lastCapture;
 
         public static ThumbnailCapturer Instance
         {
@@ -45,11 +45,11 @@ namespace Water
             camera.targetTexture = rt;
             // Widens the orthographic size by the screen aspect so the square target keeps the
             // landscape framing, e.g. 5 at 16:9 becomes about 8.9.
-            camera.orthographicSize = ortho * ((float)Screen.width / (float)Screen.height);
+            camera.orthographicSize = ortho * ((float)Screen.width / Screen.height);
             // The background canvas is hidden only during Render, so the thumbnail shows the level
             // alone.
             Five.SceneSingleton<MainController>.Instance.backgroundCanvas.gameObject.SetActive(false);
-			GetComponent<Camera>().Render();
+            camera.Render();
             Five.SceneSingleton<MainController>.Instance.backgroundCanvas.gameObject.SetActive(true);
 
             // ReadPixels copies from RenderTexture.active, which must still point at rt here.
@@ -73,11 +73,11 @@ namespace Water
             {
                 Capture((tex) =>
                 {
-                    if (temp != null)
+                    if (lastCapture != null)
                     {
-                        Destroy(temp);
+                        Destroy(lastCapture);
                     }
-                    temp = tex;
+                    lastCapture = tex;
                 });
             }
         }
