@@ -785,27 +785,27 @@ namespace Water {
 		/// always get an item, but it may not be the one they asked for.
 		/// </summary>
 		public static CosmeticWater GetWater(string id) {
-			CosmeticWater defaultWater;
-			if(watersDict.TryGetValue(id, out defaultWater)) {
-				return defaultWater;
+			CosmeticWater water;
+			if(watersDict.TryGetValue(id, out water)) {
+				return water;
 			}
 			
 			return allWaters[0];
 		}
 
 		public static CosmeticGlass GetGlass(string id) {
-			CosmeticGlass defaultGlass;
-			if(glassesDict.TryGetValue(id, out defaultGlass)) {
-				return defaultGlass;
+			CosmeticGlass glass;
+			if(glassesDict.TryGetValue(id, out glass)) {
+				return glass;
 			}
 			
 			return allGlasses[0];
 		}
 
 		public static CosmeticPencil GetPencil(string id) {
-			CosmeticPencil defaultPencil;
-			if(pencilsDict.TryGetValue(id, out defaultPencil)) {
-				return defaultPencil;
+			CosmeticPencil pencil;
+			if(pencilsDict.TryGetValue(id, out pencil)) {
+				return pencil;
 			}
 
 			return allPencils[0];

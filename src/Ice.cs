@@ -31,17 +31,17 @@ namespace Water
                 ice.transform.position = coll.transform.position;
                 ice.transform.localScale = coll.transform.localScale;
                 SceneSingleton<Spawner>.Instance.UnSpawn(coll.gameObject);
-                // The static sfxDelay is shared by all Ice instances, so freeze sounds play at
+                // The static lastSfxTime is shared by all Ice instances, so freeze sounds play at
                 // most once per 0.1 seconds; the starting -10 lets the first sound play.
-                if (!HcgController.Instance.IsSFXMuted && Time.time - sfxDelay > 0.1f)
+                if (!HcgController.Instance.IsSFXMuted && Time.time - lastSfxTime > 0.1f)
                 {
                     audioSource.clip = audioClips[Random.Range(0, audioClips.Length)];
                     audioSource.Play();
-                    sfxDelay = Time.time;
+                    lastSfxTime = Time.time;
                 }
             }
         }
 
-        static float sfxDelay = -10;
+        static float lastSfxTime = -10;
     }
 }
